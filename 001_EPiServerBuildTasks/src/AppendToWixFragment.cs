@@ -227,7 +227,7 @@ namespace EPiServer.Build.Tasks
             var recursiveDir = file.GetMetadata("RecursiveDir");
 
             // Split path and handle from the root installDir folder
-            var dirs = recursiveDir.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            var dirs = recursiveDir.Split(new[] { System.IO.Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
 
             var currentNode = installDirNode;
             XmlNode selectedNode = null;

@@ -91,11 +91,11 @@ namespace EPiServer.Build.Tasks
 
                 // Tables come before data, constraints, indexes and misc; sql_proc.sql is taken
                 // from TargetPath, not SourcePath.
-                CopyToTargetStream(Path.Combine(this.SourcePath, "schema\\sql_tables.sql"), outStream);
-                CopyToTargetStream(Path.Combine(this.SourcePath, "schema\\sql_empty_data.sql"), outStream, System.Text.Encoding.UTF8);
-                CopyToTargetStream(Path.Combine(this.SourcePath, "schema\\sql_constraints.sql"), outStream);
-                CopyToTargetStream(Path.Combine(this.SourcePath, "schema\\sql_indexes.sql"), outStream);
-                CopyToTargetStream(Path.Combine(this.SourcePath, "schema\\sql_misc.sql"), outStream);
+                CopyToTargetStream(Path.Combine(this.SourcePath, "schema", "sql_tables.sql"), outStream);
+                CopyToTargetStream(Path.Combine(this.SourcePath, "schema", "sql_empty_data.sql"), outStream, System.Text.Encoding.UTF8);
+                CopyToTargetStream(Path.Combine(this.SourcePath, "schema", "sql_constraints.sql"), outStream);
+                CopyToTargetStream(Path.Combine(this.SourcePath, "schema", "sql_indexes.sql"), outStream);
+                CopyToTargetStream(Path.Combine(this.SourcePath, "schema", "sql_misc.sql"), outStream);
                 CopyToTargetStream(Path.Combine(this.TargetPath, "sql_proc.sql"), outStream);
             }
             catch(Exception ex)

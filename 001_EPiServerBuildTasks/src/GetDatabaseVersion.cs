@@ -25,7 +25,7 @@ namespace EPiServer.Build.Tasks
 
         public override bool Execute()
         {
-            String cmsProceduresPath = Path.Combine(SourcePath, "proc\\" + ProcedureFileName);
+            String cmsProceduresPath = Path.Combine(SourcePath, "proc", ProcedureFileName);
 
             StreamReader reader = null;
             try

@@ -56,7 +56,7 @@ namespace EPiServer.Build.Tasks
             }
 
             // Separators and spaces at both ends are removed, e.g. C:\a and C:\a\b\ give "b".
-            _pathDifference = _pathDifference.Trim('\\', ' ');
+            _pathDifference = _pathDifference.Trim(Path.DirectorySeparatorChar, ' ');
             return true;
         }
     }

@@ -95,9 +95,9 @@ namespace EPiServer.Build.Tasks
 					}
 					else
 					{
-						// A negative index reads Length+index-1. With "", "Archive", "Branch", -1
-						// reads element 1, which is "Archive".
-						BranchName = pathSplited[pathSplited.Length + BranchElementIndex - 1];
+						// A negative index counts from the end. With "", "Archive", "Branch", -1
+						// reads element 2, which is "Branch".
+						BranchName = pathSplited[pathSplited.Length + BranchElementIndex];
 					}
 				}
 				else

@@ -42,8 +42,7 @@ namespace EPiServer.Build.Tasks
 				this.Log.LogMessage( MessageImportance.Low, "Revision incremented by 1" );
 			}
 
-			// This message logs Build, not Revision.
-			this.Log.LogMessage( MessageImportance.Normal, "New Revision {0}", Build );
+			this.Log.LogMessage( MessageImportance.Normal, "New Revision {0}", this.Revision );
             return true;
 		}
 

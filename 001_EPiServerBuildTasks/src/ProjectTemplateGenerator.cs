@@ -219,9 +219,9 @@ namespace EPiServer.Build.Tasks
                 xtw.WriteAttributeString("ReplaceParameters", "true");
 
                 DirectoryInfo baseDirectory = new DirectoryInfo(BaseDirectory);
-                // The trailing backslash is stripped along with the base, so the item names come
+                // The trailing separator is stripped along with the base, so the item names come
                 // out relative, e.g. "C:\site\" on "C:\site\a\b.aspx" gives "a\b.aspx".
-                string fullBasePathName = baseDirectory.FullName + @"\";
+                string fullBasePathName = baseDirectory.FullName + Path.DirectorySeparatorChar;
                 foreach (ITaskItem file in _files)
                 {
                     Log.LogMessage("Adding file '{0}' as ProjectItem", file.ItemSpec);

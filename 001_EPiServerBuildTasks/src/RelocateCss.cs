@@ -81,8 +81,8 @@ namespace EPiServer.Build.Tasks
 			_destinationFullPath = dir.FullName;
 			// The trailing separator makes the StartsWith checks match whole folder names only,
 			// and lets the prefix be cut off by length alone.
-			if (!_destinationFullPath.EndsWith(@"\"))
-				_destinationFullPath = _destinationFullPath + @"\";
+			if (!_destinationFullPath.EndsWith(Path.DirectorySeparatorChar))
+				_destinationFullPath = _destinationFullPath + Path.DirectorySeparatorChar;
 
             _destinationPathLen = _destinationFullPath.Length;
             var files = CssFiles.Select(f => new FileInfo(f.ItemSpec)).ToList();
@@ -95,8 +95,8 @@ namespace EPiServer.Build.Tasks
 			{
 				var file = files[i];
 				_currentDirectory = file.DirectoryName;
-				if (!_currentDirectory.EndsWith(@"\"))
-					_currentDirectory = _currentDirectory + @"\";
+				if (!_currentDirectory.EndsWith(Path.DirectorySeparatorChar))
+					_currentDirectory = _currentDirectory + Path.DirectorySeparatorChar;
 
 				// Every stylesheet must already sit under Destination, because rewritten URLs are
 				// made relative to Destination's root.

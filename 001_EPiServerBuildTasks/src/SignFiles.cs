@@ -62,6 +62,7 @@ namespace EPiServer.Build.Tasks
 		protected override int ExecuteTool(string pathToTool, string responseFileCommands, string commandLineCommands)
 		{
 			int exitCode = 0;
+			int returnValue = 0;
 			string timestamping = string.IsNullOrEmpty(this.TimestampUrl) ? string.Empty : "/t " + this.TimestampUrl;
 
 			foreach (ITaskItem assembly in _assemblies) 
@@ -97,11 +98,13 @@ namespace EPiServer.Build.Tasks
 						break;
 					}
 				}
+
+				// A failure does not stop the loop; the last non-zero exit code is the one returned.
+				if (exitCode != 0)
+					returnValue = exitCode;
 			}
 
-			// Only the last file's exit code is returned, so an earlier failure can be hidden if a
-			// later file signs.
-			return exitCode;
+			return returnValue;
 		}
     }
 }

@@ -136,8 +136,8 @@ namespace EPiServer.Build.Tasks.ChangeLog
 			{
 				string fullModuleName = item.ItemSpec;
 				// Keeps only the last path segment, e.g. "src\\web" becomes "web"; a name without
-				// a backslash is used whole.
-				string moduleName = fullModuleName.Substring(fullModuleName.LastIndexOf('\\') + 1);
+				// a separator is used whole.
+				string moduleName = fullModuleName.Substring(fullModuleName.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
 				Log.LogMessage(MessageImportance.Low, "Building ChangeLog for module: {0}", moduleName);
 
@@ -145,14 +145,14 @@ namespace EPiServer.Build.Tasks.ChangeLog
 				{
 					// Only a path with a directory part gets a per-module name; a bare file name
 					// is shared by all modules.
-					if (-1 != htmlFile.IndexOf("\\") && !AllInOne)
+					if (-1 != htmlFile.IndexOf(Path.DirectorySeparatorChar) && !AllInOne)
 						HtmlFile = ChangeLog.CreateChangeLogFileName(moduleName, htmlFile);
 					else
 						HtmlFile = htmlFile;
 				}
 				if (null != DetailedHtmlFile)
 				{
-					if (-1 != детальHtmlFile.IndexOf("\\") && !AllInOne)
+					if (-1 != детальHtmlFile.IndexOf(Path.DirectorySeparatorChar) && !AllInOne)
 						DetailedHtmlFile = ChangeLog.CreateChangeLogFileName(moduleName, детальHtmlFile);
 					else
 						DetailedHtmlFile = детальHtmlFile;
@@ -194,7 +194,7 @@ namespace EPiServer.Build.Tasks.ChangeLog
 			{
 				// Each module gets its own folder under %TEMP%, wiped first so files from an
 				// earlier checkout don't leak into the log.
-				tempPath = Path.Combine(Environment.ExpandEnvironmentVariables("%TEMP%"), "NChangeLog_TEMP\\" + moduleName + "\\");
+				tempPath = Path.Combine(Environment.ExpandEnvironmentVariables("%TEMP%"), "NChangeLog_TEMP" + Path.DirectorySeparatorChar + moduleName + Path.DirectorySeparatorChar);
 
 				if (Directory.Exists(tempPath))
 				{
@@ -239,7 +239,7 @@ namespace EPiServer.Build.Tasks.ChangeLog
 			p.StartInfo.UseShellExecute = false;
 			// The log runs inside the module folder below RootPath, matching where checkout puts
 			// it.
-			p.StartInfo.WorkingDirectory = RootPath + "\\" + moduleName;
+			p.StartInfo.WorkingDirectory = RootPath + Path.DirectorySeparatorChar + moduleName;
 			this.Log.LogMessage(MessageImportance.Low, "Loading logs for module");
 			this.Log.LogMessage(MessageImportance.Low, p.StartInfo.WorkingDirectory);
 			this.Log.LogMessage(MessageImportance.Low, p.StartInfo.FileName);

@@ -1,5 +1,7 @@
 using Microsoft.Tools.WindowsInstallerXml;
 
+[assembly: AssemblyDefaultWixExtension(typeof(EPiServer.Build.Tools.WiX.WiXEPiExtension))]
+
 namespace EPiServer.Build.Tools.WiX
 {
     /// <summary>

@@ -12,6 +12,15 @@ namespace EPiServer.Build.Tools.Xml
 	public class XmlModifier
 	{
 		/// <summary>
+		/// Console entry point: TEMPLATE MODIFICATION TARGET
+		/// </summary>
+		/// <param name="args">The template, modification and target file names</param>
+		public static int Main(string[] args)
+		{
+			return Modify(args[0], args[1], args[2]);
+		}
+
+		/// <summary>
 		/// Applies a modification to a template
 		/// </summary>
 		/// <param name="templateName">The name of the template xml</param>
