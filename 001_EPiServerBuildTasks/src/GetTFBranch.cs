@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Text.RegularExpressions;
+using EPiServer.Build.Tools;
 using Microsoft.Build.Framework;
 using Microsoft.Build.Utilities;
 using Microsoft.TeamFoundation.Client;
@@ -28,7 +29,7 @@ namespace EPiServer.Build.Tasks
 		{
 			get
 			{
-				int hash = BranchName.GetHashCode();
+				int hash = GuidExtension.CreateDeterministicGuid(BranchName).GetHashCode();
 				return hash * Math.Sign(hash);
 			}
 		}
@@ -95,9 +96,9 @@ namespace EPiServer.Build.Tasks
 					}
 					else
 					{
-						// A negative index counts from the end. With "", "Archive", "Branch", -1
-						// reads element 2, which is "Branch".
-						BranchName = pathSplited[pathSplited.Length + BranchElementIndex];
+						// A negative index reads Length+index-1. With "", "Archive", "Branch", -1
+						// reads element 1, which is "Archive".
+						BranchName = pathSplited[pathSplited.Length + BranchElementIndex - 1];
 					}
 				}
 				else

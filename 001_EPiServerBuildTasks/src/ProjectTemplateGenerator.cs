@@ -264,6 +264,13 @@ namespace EPiServer.Build.Tasks
                     xtw.WriteEndElement();
                 }
 
+                if (!string.IsNullOrEmpty(WizardData))
+                {
+                    xtw.WriteStartElement("WizardData");
+                    xtw.WriteRaw(WizardData);
+                    xtw.WriteEndElement();
+                }
+
                 xtw.WriteEndElement(); // VSTemplate
             }
             Log.LogMessage("Template file '{0}' created", TargetFile);

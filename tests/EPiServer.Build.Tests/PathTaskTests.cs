@@ -52,7 +52,7 @@ namespace EPiServer.Build.Tests
 			string page = TestFiles.Write(dir, "site/Pages/Start.aspx", "");
 			string code = TestFiles.Write(dir, "site/Code.cs", "");
 			ProjectTemplateGenerator task = new ProjectTemplateGenerator { BuildEngine = engine, BaseDirectory = Path.Combine(dir, "site"), TargetFile = Path.Combine(dir, "site.vstemplate"),
-				ReplaceExtensions = ".aspx", Files = new[] { new TaskItem(page), new TaskItem(code) } };
+				ReplaceExtensions = ".aspx", Files = new[] { new TaskItem(page), new TaskItem(code) }, WizardAssembly = "Wizard", WizardClass = "Wizard.Site", WizardData = "<SiteName>Alloy</SiteName>" };
 
 			Assert.True(task.Execute());
 			XmlDocument template = new XmlDocument();
@@ -62,6 +62,9 @@ namespace EPiServer.Build.Tests
 			Assert.Equal("true", ((XmlElement)items[0]).GetAttribute("ReplaceParameters"));
 			Assert.Equal("Code.cs", items[1].InnerText);
 			Assert.False(((XmlElement)items[1]).HasAttribute("ReplaceParameters"));
+			XmlNode wizardData = template.DocumentElement.LastChild;
+			Assert.Equal("WizardData", wizardData.Name);
+			Assert.Equal("Alloy", wizardData["SiteName"].InnerText);
 
 			task.Files = new[] { new TaskItem(TestFiles.Write(dir, "other/Outside.cs", "")) };
 			Assert.False(task.Execute());
@@ -122,7 +125,6 @@ namespace EPiServer.Build.Tests
 			TestFiles.Run("cvs", "commit -m \"Fixed the header\" a.txt", module);
 			File.AppendAllText(Path.Combine(module, "a.txt"), "three\n");
 			TestFiles.Run("cvs", "commit -m \"Tuned the footer /*ticket 12*/\" a.txt", module);
-			Environment.SetEnvironmentVariable("TEMP", Path.Combine(dir, "temp"));
 
 			foreach (string rootPath in new[] { Path.Combine(dir, "work"), null })
 			{

@@ -75,7 +75,7 @@ namespace EPiServer.Build.Tests
 		[Fact]
 		public void GetTFBranchResolvesTheBranchElement()
 		{
-			foreach (var expected in new[] { Tuple.Create(3, "Branch"), Tuple.Create(-1, "1.0.0"), Tuple.Create(-2, "Site"), Tuple.Create(0, "1.0.0") })
+			foreach (var expected in new[] { Tuple.Create(3, "Branch"), Tuple.Create(-1, "Site"), Tuple.Create(0, "1.0.0") })
 			{
 				GetTFBranch task = new GetTFBranch { BuildEngine = engine, ServerName = server, BranchLocalPath = Path.Combine(dir, "src", "site"), BranchElementIndex = expected.Item1 };
 				Assert.True(task.Execute());

@@ -192,9 +192,9 @@ namespace EPiServer.Build.Tasks.ChangeLog
 			// fetch module from CVS
 			if (null == RootPath)
 			{
-				// Each module gets its own folder under %TEMP%, wiped first so files from an
-				// earlier checkout don't leak into the log.
-				tempPath = Path.Combine(Environment.ExpandEnvironmentVariables("%TEMP%"), "NChangeLog_TEMP" + Path.DirectorySeparatorChar + moduleName + Path.DirectorySeparatorChar);
+				// Each module gets its own folder under the system temp folder, wiped first so files
+				// from an earlier checkout don't leak into the log.
+				tempPath = Path.Combine(Path.GetTempPath(), "NChangeLog_TEMP" + Path.DirectorySeparatorChar + moduleName + Path.DirectorySeparatorChar);
 
 				if (Directory.Exists(tempPath))
 				{
