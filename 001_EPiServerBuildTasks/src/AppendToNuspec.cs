@@ -69,27 +69,28 @@ namespace EPiServer.Build.Tasks
             XmlDocument nuspec = new XmlDocument();
             nuspec.Load(NuspecTemplateFile);
 
+            // The template's own namespace is used, so a template without one or with a newer
+            // nuspec schema namespace matches /package too.
+            string nuspecNamespace = nuspec.DocumentElement.NamespaceURI;
             XmlNamespaceManager namespaceManager = new XmlNamespaceManager(nuspec.NameTable);
-            namespaceManager.AddNamespace("npkg", NuspecNamespace);
+            namespaceManager.AddNamespace("npkg", nuspecNamespace);
 
-            // The lookup is namespace-qualified, so a template using a different nuspec schema
-            // namespace will not match /package at all.
             XmlNode filesNode = nuspec.SelectSingleNode("/npkg:package/npkg:files", namespaceManager);
 
             // Create files-node if it does not exist
             if (filesNode == null)
             {
                 var metaDataNode = nuspec.SelectSingleNode("/npkg:package", namespaceManager);
-                // If the files element is missing, it is created under package in the nuspec
+                // If the files element is missing, it is created under package in the template's
                 // namespace so later file elements match the schema. A template without package
                 // throws here.
-                filesNode = metaDataNode.AppendChild(nuspec.CreateElement("files", NuspecNamespace));
+                filesNode = metaDataNode.AppendChild(nuspec.CreateElement("files", nuspecNamespace));
             }
 
             foreach (var item in this.FilesToAppend)
             {
                 // Build new file-node
-                XmlElement fileElement = nuspec.CreateElement("file", NuspecNamespace);
+                XmlElement fileElement = nuspec.CreateElement("file", nuspecNamespace);
 
                 // The full path of the source file
                 fileElement.SetAttribute("src", item.GetMetadata("FullPath"));

@@ -86,13 +86,13 @@ namespace EPiServer.Build.Tasks
             CompareAssemblies.DiffSet diffSet;
             try
             {
-                // Any failure while loading or comparing the two assemblies goes to the console,
-                // not the build log, and fails the task.
+                // Any failure while loading or comparing the two assemblies is logged as an error
+                // and fails the task.
                 diffSet = CompareAssemblies.Program.CollectDiff(oldVersionFile, newVersionFile);
             }
             catch (Exception e)
             {
-                Console.WriteLine(e);
+                Log.LogErrorFromException(e);
                 return false;
             }
 

@@ -112,9 +112,8 @@ namespace EPiServer.Build.Tasks
                 string[] repls = Replaces.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string repl in repls)
                 {
-                    string[] entry = repl.Split(new char[] { '=' });
-                    // Only the text up to a second "=" is kept as the value, e.g. "a=b=c" gives
-                    // value "b".
+                    string[] entry = repl.Split(new char[] { '=' }, 2);
+                    // Only the first "=" separates key and value, e.g. "a=b=c" gives value "b=c".
                     replaceds.Add(entry[0].Trim(), entry[1].Trim());
                 }
             }
@@ -126,9 +125,8 @@ namespace EPiServer.Build.Tasks
                 string[] namespaces = Namespaces.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string ns in namespaces)
                 {
-                    string[] entry = ns.Split(new char[] { '=' });
-                    // Same "prefix=uri;..." format as Replaces; a uri containing "=" is cut at
-                    // that sign.
+                    string[] entry = ns.Split(new char[] { '=' }, 2);
+                    // Same "prefix=uri;..." format as Replaces; a uri may contain "=".
                     nameSpaces.Add(entry[0].Trim(), entry[1].Trim());
                 }
             }

@@ -220,8 +220,9 @@ namespace EPiServer.Build.Tasks
 
                 DirectoryInfo baseDirectory = new DirectoryInfo(BaseDirectory);
                 // The trailing separator is stripped along with the base, so the item names come
-                // out relative, e.g. "C:\site\" on "C:\site\a\b.aspx" gives "a\b.aspx".
-                string fullBasePathName = baseDirectory.FullName + Path.DirectorySeparatorChar;
+                // out relative, e.g. "C:\site\" on "C:\site\a\b.aspx" gives "a\b.aspx". A separator
+                // already ending BaseDirectory is not doubled.
+                string fullBasePathName = baseDirectory.FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 foreach (ITaskItem file in _files)
                 {
                     Log.LogMessage("Adding file '{0}' as ProjectItem", file.ItemSpec);
@@ -241,9 +242,9 @@ namespace EPiServer.Build.Tasks
                     }
 
                     xtw.WriteStartElement("ProjectItem");
-                    // This is a substring test on the raw list, so ".cs" also matches a list
-                    // holding ".csproj", and an empty extension always matches.
-                    if (ReplaceExtensions.Contains(fi.Extension))
+                    // The extension must equal one entry of the list, so ".cs" does not match
+                    // ".csproj", and a file without an extension never matches.
+                    if (Array.IndexOf(ReplaceExtensions.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries), fi.Extension) >= 0)
                     {
                         xtw.WriteAttributeString("ReplaceParameters", "true");
                     }

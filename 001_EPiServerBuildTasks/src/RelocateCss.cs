@@ -13,9 +13,9 @@ namespace EPiServer.Build.Tasks
 	{
 		/// <summary>
 		/// Only URLs made of slashes, word characters, hyphens and dots are rewritten. Anything
-		/// else, such as a query string, leaves the url(...) untouched.
+		/// else, such as a query string or an empty url(), leaves the url(...) untouched.
 		/// </summary>
-		private const string RegEx = @"url\([\'\""]?(?<url>[/\w\-\.]*)[\'\""]?\)";
+		private const string RegEx = @"url\([\'\""]?(?<url>[/\w\-\.]+)[\'\""]?\)";
 
         /// <summary>
         /// Relocate css content to the specified destination, change the syntax to work

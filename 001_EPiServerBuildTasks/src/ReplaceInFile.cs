@@ -70,15 +70,15 @@ namespace EPiServer.Build.Tasks
                 {
                     _replacementMap = new Dictionary<string, string>();
                     // Replace has the form "key=value;key2=value2". Empty entries are skipped. A
-                    // duplicate key throws, and so does an entry with no '='. Any text after a
-                    // second '=' is dropped.
+                    // duplicate key throws, and so does an entry with no '='. Only the first '='
+                    // separates key and value.
                     var replacements = this.Replace.Split(';');
                     foreach (var replacement in replacements)
                     {
                         if (string.IsNullOrEmpty(replacement))
                             continue;
 
-                        var separatedReplacement = replacement.Split('=');
+                        var separatedReplacement = replacement.Split(new char[] { '=' }, 2);
                         _replacementMap.Add(separatedReplacement[0], separatedReplacement[1]);
                     }
                 }
@@ -107,9 +107,10 @@ namespace EPiServer.Build.Tasks
                 Directory.CreateDirectory(targetDir);
             }
 
-            StreamWriter writer = new StreamWriter(TargetFile);
+            StreamWriter writer = null;
             try
             {
+                writer = new StreamWriter(TargetFile);
                 Log.LogMessage("Writing file: " + TargetFile);
                 String line;
                 while ((line = reader.ReadLine()) != null)
@@ -143,7 +144,8 @@ namespace EPiServer.Build.Tasks
             finally
             {
                 reader.Close();
-                writer.Close();
+                if (writer != null)
+                    writer.Close();
             }
 
             return true;

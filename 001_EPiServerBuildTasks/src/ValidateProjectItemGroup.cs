@@ -33,9 +33,9 @@ namespace EPiServer.Build.Tasks
 
 			foreach (ITaskItem folder in ProjectItemGroup)
 			{
-				// Paths are made full and lower-cased so that relative forms and case differences
-				// compare equal.
-				string dir = new DirectoryInfo(Path.Combine(RootPath, folder.ItemSpec)).FullName.ToLower();
+				// Paths are made full and lower-cased, and lose a trailing separator, so that
+				// relative forms and case differences compare equal.
+				string dir = new DirectoryInfo(Path.Combine(RootPath, folder.ItemSpec)).FullName.TrimEnd(Path.DirectorySeparatorChar).ToLower();
 				dirs.Add(dir);
 			}
 

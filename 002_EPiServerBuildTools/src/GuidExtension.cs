@@ -20,13 +20,15 @@ namespace EPiServer.Build.Tools
 			byte[] inputBytes = System.Text.Encoding.Default.GetBytes(input);
 
 			//create an instance of MD5
-			MD5CryptoServiceProvider md5Hasher = new MD5CryptoServiceProvider();
-			//hash the input
-			byte[] hashedBytes = md5Hasher.ComputeHash(inputBytes);
+			using (MD5CryptoServiceProvider md5Hasher = new MD5CryptoServiceProvider())
+			{
+				//hash the input
+				byte[] hashedBytes = md5Hasher.ComputeHash(inputBytes);
 
-			// The 16-byte MD5 hash fills the Guid directly; the same input text always gives the
-			// same Guid.
-			return new Guid(hashedBytes);
+				// The 16-byte MD5 hash fills the Guid directly; the same input text always gives the
+				// same Guid.
+				return new Guid(hashedBytes);
+			}
 		}
 	}
 }

@@ -66,6 +66,9 @@ namespace EPiServer.Build.Tests
 			Assert.Equal("WizardData", wizardData.Name);
 			Assert.Equal("Alloy", wizardData["SiteName"].InnerText);
 
+			task.BaseDirectory += Path.DirectorySeparatorChar;
+			Assert.True(task.Execute());
+
 			task.Files = new[] { new TaskItem(TestFiles.Write(dir, "other/Outside.cs", "")) };
 			Assert.False(task.Execute());
 			Assert.Contains("is not a subpath", engine.Errors.Single());
@@ -74,12 +77,12 @@ namespace EPiServer.Build.Tests
 		[Fact]
 		public void RelocateCssRewritesUrlsRelativeToTheDestination()
 		{
-			string css = TestFiles.Write(dir, "css/site.css", "body { background: url('../img/a.png'); }");
+			string css = TestFiles.Write(dir, "css/site.css", "body { background: url('../img/a.png'); } p { background: url(); }");
 			RelocateCss task = new RelocateCss { BuildEngine = engine, Destination = dir, Prefix = "p", CssFiles = new[] { new TaskItem(css) } };
 
 			Assert.True(task.Execute());
 			Assert.Equal(Path.Combine(dir, "p-0-site.css"), task.RelocatedCssFiles.Single().ItemSpec);
-			Assert.Equal("body { background: url('img/a.png'); }", File.ReadAllText(Path.Combine(dir, "p-0-site.css")));
+			Assert.Equal("body { background: url('img/a.png'); } p { background: url(); }", File.ReadAllText(Path.Combine(dir, "p-0-site.css")));
 		}
 
 		[Fact]
@@ -118,8 +121,10 @@ namespace EPiServer.Build.Tests
 			TestFiles.Run("cvs", "-d " + repository + " init");
 			TestFiles.Write(dir, "import/a.txt", "one\n");
 			TestFiles.Run("cvs", "-d " + repository + " import -m start mod vendor first", Path.Combine(dir, "import"));
+			TestFiles.Write(dir, "import2/b.txt", "b\n");
+			TestFiles.Run("cvs", "-d " + repository + " import -m start mod2 vendor first", Path.Combine(dir, "import2"));
 			Directory.CreateDirectory(Path.Combine(dir, "work"));
-			TestFiles.Run("cvs", "-d " + repository + " checkout mod", Path.Combine(dir, "work"));
+			TestFiles.Run("cvs", "-d " + repository + " checkout mod mod2", Path.Combine(dir, "work"));
 			string module = Path.Combine(dir, "work", "mod");
 			File.AppendAllText(Path.Combine(module, "a.txt"), "two\n");
 			TestFiles.Run("cvs", "commit -m \"Fixed the header\" a.txt", module);
@@ -130,14 +135,17 @@ namespace EPiServer.Build.Tests
 			{
 				string output = Path.Combine(dir, "out" + (rootPath == null ? "-checkout" : ""));
 				Directory.CreateDirectory(output);
-				Tasks.ChangeLog.ChangeLog task = new Tasks.ChangeLog.ChangeLog { BuildEngine = engine, CvsClient = "cvs", CvsRoot = repository, ModuleNames = new[] { new TaskItem("mod") },
+				Tasks.ChangeLog.ChangeLog task = new Tasks.ChangeLog.ChangeLog { BuildEngine = engine, CvsClient = "cvs", CvsRoot = repository, ModuleNames = new[] { new TaskItem("mod"), new TaskItem("mod2") },
 					RootPath = rootPath, ToDate = DateTime.Now.AddMinutes(1), XmlFile = Path.Combine(output, "log.xml"), HtmlFile = Path.Combine(output, "log.html"), DetailedHtmlFile = Path.Combine(output, "detail.html") };
 
 				Assert.True(task.Execute());
 				XmlDocument xml = new XmlDocument();
-				xml.Load(task.XmlFile);
+				xml.Load(Path.Combine(output, "mod_log.xml"));
 				Assert.Equal(new[] { "a.txt 1.3", "a.txt 1.2" }, xml.SelectNodes("/CvsLogData/ChangeLogFile[FileRevision!='1.1' and FileRevision!='1.1.1.1']").Cast<XmlNode>()
 					.Select(n => n["FileName"].InnerText + " " + n["FileRevision"].InnerText));
+				Assert.Equal("\nfirst: 1.1.1.1\nvendor: 1.1.1", xml.SelectSingleNode("/CvsLogData/RawLog/SymbolicNames").InnerText);
+				xml.Load(Path.Combine(output, "mod2_log.xml"));
+				Assert.Equal("b.txt", xml.SelectSingleNode("/CvsLogData/ChangeLogFile/FileName").InnerText);
 				string html = File.ReadAllText(Path.Combine(output, "mod_log.html"));
 				Assert.Contains("<h2>Change log for mod</h2>", html);
 				Assert.Contains("<td>Fixed the header</td>", html);

@@ -37,6 +37,14 @@ namespace EPiServer.Build.Tests
 			Assert.Equal("files", added.ParentNode.Name);
 			Assert.Equal(file, added.GetAttribute("src"));
 			Assert.Equal(Path.Combine("lib", "sub/a.dll"), added.GetAttribute("target"));
+
+			foreach (string ns in new[] { "", " xmlns='http://schemas.microsoft.com/packaging/2013/05/nuspec.xsd'" })
+			{
+				task.NuspecTemplateFile = TestFiles.Write(dir, "t.nuspec", "<package" + ns + "><metadata /></package>");
+				Assert.True(task.Execute());
+				output.Load(task.NuspecOutputFile);
+				Assert.Equal(output.DocumentElement.NamespaceURI, output.DocumentElement["files"]["file"].NamespaceURI);
+			}
 		}
 
 		[Fact]
@@ -166,9 +174,9 @@ namespace EPiServer.Build.Tests
 		public void ReplaceInFileWritesTheReplacedCopy()
 		{
 			string file = TestFiles.Write(dir, "in.txt", "Hello NAME\nfrom PLACE\n");
-			ReplaceInFile task = new ReplaceInFile { BuildEngine = engine, File = file, TargetFile = Path.Combine(dir, "out/out.txt"), Replace = "NAME=World;PLACE=here;" };
+			ReplaceInFile task = new ReplaceInFile { BuildEngine = engine, File = file, TargetFile = Path.Combine(dir, "out/out.txt"), Replace = "NAME=World;PLACE=x=y;" };
 			Assert.True(task.Execute());
-			Assert.Equal("Hello World\nfrom here\n", File.ReadAllText(task.TargetFile));
+			Assert.Equal("Hello World\nfrom x=y\n", File.ReadAllText(task.TargetFile));
 			Assert.Contains("Modified: Hello World", engine.Messages);
 		}
 
@@ -190,7 +198,7 @@ namespace EPiServer.Build.Tests
 
 			Assert.True(task.Execute());
 			string solution = File.ReadAllText(task.SolutionFile);
-			Assert.Contains("= \"A\", \"" + a + "\", \"{AAAAAAAA-0000-0000-0000-000000000000}\"\r\nEndProject", solution.Replace(Environment.NewLine, "\r\n"));
+			Assert.Contains("Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"A\", \"" + a + "\", \"{AAAAAAAA-0000-0000-0000-000000000000}\"\r\nEndProject", solution.Replace(Environment.NewLine, "\r\n"));
 			Assert.Contains("= \"B\", \"" + b + "\", \"{BBBBBBBB-0000-0000-0000-000000000000}\"", solution);
 			Assert.Contains("\t\t{AAAAAAAA-0000-0000-0000-000000000000} = {AAAAAAAA-0000-0000-0000-000000000000}", solution);
 			Assert.Contains("{BBBBBBBB-0000-0000-0000-000000000000}.Release|Any CPU.Build.0 = Release|Any CPU", solution);
@@ -201,6 +209,8 @@ namespace EPiServer.Build.Tests
 		{
 			ValidateProjectItemGroup task = new ValidateProjectItemGroup { BuildEngine = engine, RootPath = dir, ProjectItemGroup = new[] { new TaskItem("A") },
 				ProjectFiles = new[] { new TaskItem(Path.Combine(dir, "A/A.csproj")) } };
+			Assert.True(task.Execute());
+			task.ProjectItemGroup = new[] { new TaskItem("A" + Path.DirectorySeparatorChar) };
 			Assert.True(task.Execute());
 
 			task.ProjectFiles = new[] { new TaskItem(Path.Combine(dir, "A/A.csproj")), new TaskItem(Path.Combine(dir, "A/sub/B.csproj")) };

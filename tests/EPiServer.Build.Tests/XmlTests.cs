@@ -54,12 +54,12 @@ namespace EPiServer.Build.Tests
 		[Fact]
 		public void ModifyXml2UpdatesTheTargetWithReplacesAndNamespaces()
 		{
-			string target = TestFiles.Write(dir, "web.config", "<configuration xmlns='urn:cfg'><site /></configuration>");
-			string modification = TestFiles.Write(dir, "web.mod", "<update><addBlock path='/c:configuration/c:site'><page name='start' /></addBlock><setAttribute path='/c:configuration/c:site' attributeName='url' attributeValue='{URL}' /></update>");
-			ModifyXml2 task = new ModifyXml2 { BuildEngine = engine, ModificationFile = modification, TargetFile = target, SkipIfUpToDate = false, Replaces = "{URL}=http://site.local/", Namespaces = "c=urn:cfg" };
+			string target = TestFiles.Write(dir, "web.config", "<configuration xmlns='urn:cfg'><site /><item><item /></item><item /></configuration>");
+			string modification = TestFiles.Write(dir, "web.mod", "<update><delete path='//c:item' /><addBlock path='/c:configuration/c:site'><page name='start' /></addBlock><setAttribute path='/c:configuration/c:site' attributeName='url' attributeValue='{URL}' /></update>");
+			ModifyXml2 task = new ModifyXml2 { BuildEngine = engine, ModificationFile = modification, TargetFile = target, SkipIfUpToDate = false, Replaces = "{URL}=http://site.local/?a=b", Namespaces = "c=urn:cfg" };
 
 			Assert.True(task.Execute());
-			Assert.Equal("<configuration xmlns=\"urn:cfg\"><site url=\"http://site.local/\"><page name=\"start\" /></site></configuration>", Load(target).OuterXml);
+			Assert.Equal("<configuration xmlns=\"urn:cfg\"><site url=\"http://site.local/?a=b\"><page name=\"start\" /></site></configuration>", Load(target).OuterXml);
 		}
 
 		[Fact]
@@ -77,8 +77,8 @@ namespace EPiServer.Build.Tests
 		[Fact]
 		public void XmlModifierMainWritesTheTarget()
 		{
-			string template = TestFiles.Write(dir, "t.xml", "<root><a /></root>");
-			string modification = TestFiles.Write(dir, "m.xml", "<modifications defaultNamespace='urn:none'><remove path='/root/a' /></modifications>");
+			string template = TestFiles.Write(dir, "t.xml", "<root><a><a /></a><a /></root>");
+			string modification = TestFiles.Write(dir, "m.xml", "<modifications defaultNamespace='urn:none'><remove path='//a' /></modifications>");
 			Assert.Equal(0, XmlModifier.Main(new[] { template, modification, Path.Combine(dir, "target.xml") }));
 			Assert.Equal("<root></root>", Load(Path.Combine(dir, "target.xml")).OuterXml);
 

@@ -214,7 +214,11 @@ namespace EPiServer.Build.Tasks.ChangeLog
 				this.Log.LogMessage(MessageImportance.Low, "CreateChangeLog::Checking out module {0}", moduleName);
 				process.Start();
 				// give the process max 10 minutes to get the module from CVS
-				process.WaitForExit(10 * 60 * 1000);
+				if (!process.WaitForExit(10 * 60 * 1000))
+				{
+					process.Kill();
+					throw new TimeoutException("Checking out module " + moduleName + " took more than 10 minutes.");
+				}
 				this.Log.LogMessage(MessageImportance.Low, "CreateChangeLog::Finished checking out module {0}", moduleName);
 
 				process.Dispose();
@@ -224,39 +228,42 @@ namespace EPiServer.Build.Tasks.ChangeLog
 				RootPath = tempPath;
 			}
 
-			Process p = new Process();
-			p.StartInfo.RedirectStandardOutput = true;
-			p.StartInfo.Arguments = "-d " + this.CvsRoot + " log";
-
-			// DateTime is a value type, so this test is always true and the date range is always
-			// passed.
-			if (null != FromDate && null != ToDate)
+			using (Process p = new Process())
 			{
-				p.StartInfo.Arguments += " -d \"" + FromDate + "<" + ToDate + "\"";
+				p.StartInfo.RedirectStandardOutput = true;
+				p.StartInfo.Arguments = "-d " + this.CvsRoot + " log";
+
+				// DateTime is a value type, so this test is always true and the date range is always
+				// passed.
+				if (null != FromDate && null != ToDate)
+				{
+					p.StartInfo.Arguments += " -d \"" + FromDate + "<" + ToDate + "\"";
+				}
+
+				p.StartInfo.FileName = this.CvsClient;
+				p.StartInfo.UseShellExecute = false;
+				// The log runs inside the module folder below RootPath, matching where checkout puts
+				// it.
+				p.StartInfo.WorkingDirectory = RootPath + Path.DirectorySeparatorChar + moduleName;
+				this.Log.LogMessage(MessageImportance.Low, "Loading logs for module");
+				this.Log.LogMessage(MessageImportance.Low, p.StartInfo.WorkingDirectory);
+				this.Log.LogMessage(MessageImportance.Low, p.StartInfo.FileName);
+				this.Log.LogMessage(MessageImportance.Low, p.StartInfo.Arguments);
+				p.Start();
+				p.WaitForExit(5000);
+				System.Threading.Thread.Sleep(TimeSpan.Zero);
+				this.Log.LogMessage(MessageImportance.Low, "Loaded logs for module");
+
+				CvsLogReader logReader = new CvsLogReader();
+				CvsChangeLog changelog = new CvsChangeLog();
+
+				// Output is read only after the wait, so a log larger than the pipe buffer can keep
+				// the process from exiting within the 5 seconds.
+				logReader.ReadLog(p.StandardOutput, ds.RawLog, moduleName);
+
+				p.Dispose();
 			}
 
-			p.StartInfo.FileName = this.CvsClient;
-			p.StartInfo.UseShellExecute = false;
-			// The log runs inside the module folder below RootPath, matching where checkout puts
-			// it.
-			p.StartInfo.WorkingDirectory = RootPath + Path.DirectorySeparatorChar + moduleName;
-			this.Log.LogMessage(MessageImportance.Low, "Loading logs for module");
-			this.Log.LogMessage(MessageImportance.Low, p.StartInfo.WorkingDirectory);
-			this.Log.LogMessage(MessageImportance.Low, p.StartInfo.FileName);
-			this.Log.LogMessage(MessageImportance.Low, p.StartInfo.Arguments);
-			p.Start();
-			p.WaitForExit(5000);
-			System.Threading.Thread.Sleep(TimeSpan.Zero);
-			this.Log.LogMessage(MessageImportance.Low, "Loaded logs for module");
-
-			CvsLogReader logReader = new CvsLogReader();
-			CvsChangeLog changelog = new CvsChangeLog();
-
-			// Output is read only after the wait, so a log larger than the pipe buffer can keep
-			// the process from exiting within the 5 seconds.
-			logReader.ReadLog(p.StandardOutput, ds.RawLog, moduleName);
-
-			p.Dispose();
 			ds.AcceptChanges();
 
 			// Collecting here lets finalizers release handles before the checkout files are
@@ -291,8 +298,9 @@ namespace EPiServer.Build.Tasks.ChangeLog
 			log.RawLog2ChangeLog(ds);
 			ds.AcceptChanges();
 
+			// With several modules each one gets its own XML file, named as the HTML files are.
 			if (null != XmlFile)
-				ds.WriteXml(XmlFile);
+				ds.WriteXml(this.ModuleNames.Length > 1 ? ChangeLog.CreateChangeLogFileName(moduleName, XmlFile) : XmlFile);
 			if (null != XmlSchema)
 				ds.WriteXmlSchema(XmlSchema);
 
@@ -331,38 +339,39 @@ namespace EPiServer.Build.Tasks.ChangeLog
 			this.Log.LogMessage(MessageImportance.Low, "CreateHtmlFile::Creating HTML file {0}", fileName);
 			// The second argument appends when AllInOne is set, so modules follow one another in
 			// one file.
-			StreamWriter w = new StreamWriter(fileName, AllInOne);
-
-			// write a header to the file
-			if (null == this.LogTemplate)
+			using (StreamWriter w = new StreamWriter(fileName, AllInOne))
 			{
-				w.WriteLine("<h2>" + "Change log for " + moduleName + "</h2><br>");
-				w.WriteLine("<i>Created " + DateTime.Now.ToString() + "</i>");
-			}
-			else
-			{
-				StreamReader r = File.OpenText(this.LogTemplate);
-				string line;
-
-				while ((line = r.ReadLine()) != null)
+				// write a header to the file
+				if (null == this.LogTemplate)
 				{
-					w.WriteLine(line);
+					w.WriteLine("<h2>" + "Change log for " + moduleName + "</h2><br>");
+					w.WriteLine("<i>Created " + DateTime.Now.ToString() + "</i>");
+				}
+				else
+				{
+					StreamReader r = File.OpenText(this.LogTemplate);
+					string line;
+
+					while ((line = r.ReadLine()) != null)
+					{
+						w.WriteLine(line);
+					}
+
+					r.Close();
 				}
 
-				r.Close();
+				w.WriteLine("<br />");
+
+				w.AutoFlush = true;
+				changelog.ChangeLog2Html(ds, w,
+					this.ViewCvsUrl, detailed, 
+					this.CvsRoot.Substring(this.CvsRoot.LastIndexOf("/") + 1),
+					detailed && this.ShowBranches);
+				w.WriteLine("<br /><hr />Created by EPiServer Build Environment");
+
+				// close the stream
+				w.Close();
 			}
-
-			w.WriteLine("<br />");
-
-			w.AutoFlush = true;
-			changelog.ChangeLog2Html(ds, w,
-				this.ViewCvsUrl, detailed, 
-				this.CvsRoot.Substring(this.CvsRoot.LastIndexOf("/") + 1),
-				detailed && this.ShowBranches);
-			w.WriteLine("<br /><hr />Created by EPiServer Build Environment");
-
-			// close the stream
-			w.Close();
 		}
 
 

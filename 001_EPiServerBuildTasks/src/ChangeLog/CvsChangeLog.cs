@@ -203,8 +203,8 @@ namespace EPiServer.Build.Tasks.ChangeLog
                         if (fileName.IndexOf("AssemblyInfo.cs")>=0) continue;
                         // Outside details mode, code and resource files appear as dotted names,
                         // e.g. "Ctl/Foo.cs" becomes "Ctl.Foo". Page and control paths keep their
-                        // slashes.
-                        if (fileName.IndexOf(".cs")>0 || fileName.IndexOf(".resx")>0)
+                        // slashes, and other files, such as stylesheets, keep their names.
+                        if (fileName.EndsWith(".cs") || fileName.EndsWith(".resx"))
                         {
                             fileName = fileName.Replace(".cs","");
                             fileName = fileName.Replace(".resx","");

@@ -65,8 +65,9 @@ namespace EPiServer.Build.Tasks.ChangeLog
 				else if (line.IndexOf(ENTRY_SEPARATOR) >= 0)
 				{
 					// An equals line closes the file block. Comment capture then stops until the
-					// next dash separator.
-					log.Rows.Add(entryRow);
+					// next dash separator. A block with no selected revision adds no row.
+					if (gotEntryRow)
+						log.Rows.Add(entryRow);
 					entryRow = log.NewRow();
 					gotEntryRow = false;
 					lineNr = -1;
@@ -75,8 +76,8 @@ namespace EPiServer.Build.Tasks.ChangeLog
 				else
 				{
 					// After a dash separator the next two lines are numbered 1 and 2 and are not
-					// comment text. Comment text starts at 3.
-					if (lineNr >= 3)
+					// comment text. Comment text starts at 3, after a branches line if there is one.
+					if (lineNr >= 3 && !(lineNr == 3 && line.StartsWith("branches:")))
 					{
 						if (entryRow.IsNull("Comment"))
 							entryRow["Comment"] = line;
@@ -86,8 +87,9 @@ namespace EPiServer.Build.Tasks.ChangeLog
 					//Many separate row data entries are on the same lines
 					if (line.IndexOf(";") >= 0)
 					{
-						//CVSLog sometimes uses ";" as separator between log entries
-						string[] lineEntries = line.Split(';');
+						//CVSLog sometimes uses ";" as separator between log entries; a tab after
+						//it, as in the revisions header line, does not mark a continuation line
+						string[] lineEntries = line.Replace(";\t", ";").Split(';');
 						// For example "date: X;  author: Y;  state: Exp;" fills Date and Author.
 						// "state:" has no mapping and is dropped.
 						foreach (string temp in lineEntries) HandleEntry(temp, entryRow, moduleName);

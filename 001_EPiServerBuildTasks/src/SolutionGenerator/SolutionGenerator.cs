@@ -63,8 +63,8 @@ namespace EPiServer.Build.Tasks.SolutionGenerator
             writer.WriteLine("Microsoft Visual Studio Solution File, Format Version 9.00");
             writer.WriteLine("# Visual Studio 2005");
 
-            // One new GUID per run serves as the project-type GUID of every project entry.
-            Guid solutionGuid = Guid.NewGuid();
+            // The C# project-type GUID serves every project entry.
+            Guid solutionGuid = new Guid("FAE04EC0-301F-11D3-BF4B-00C04F79EFBC");
             foreach (FileInfo file in dictionary.Keys)
             {
                 FileInfo csProjFile = file;

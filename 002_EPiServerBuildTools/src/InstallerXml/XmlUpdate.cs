@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Xml;
 
 namespace EPiServer.Build.Tools.InstallerXml
@@ -106,7 +107,7 @@ namespace EPiServer.Build.Tools.InstallerXml
 
         private bool DeleteXmlNode(XmlElement modificationElement)
         {
-            foreach (XmlNode foundNode in GetNodes(modificationElement))
+            foreach (XmlNode foundNode in GetNodes(modificationElement).Cast<XmlNode>().ToList())
             {
 				// Attributes are not children of an element, so they must be removed through their
 				// owner element.
@@ -117,8 +118,8 @@ namespace EPiServer.Build.Tools.InstallerXml
 				}
 				else
 				{
-					// Removal is safe during the loop because SelectNodes returns a list that is
-					// not affected by later changes.
+					// Removal is safe during the loop because the selected nodes were all read into
+					// a list before the first change.
 					foundNode.ParentNode.RemoveChild(foundNode);
 				}
             }

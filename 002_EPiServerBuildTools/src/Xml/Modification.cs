@@ -124,9 +124,9 @@ namespace EPiServer.Build.Tools.Xml
             if (ModicicationType == ModificationType.ReplaceValue ||
                 ModicicationType == ModificationType.ReplaceAttribute)
             {
-                // The format is "old=new;old2=new2". Each segment needs an '=' and both sides are
-                // trimmed. A repeated key keeps its last value.
-                string[] pairs = configuration.Attributes["replace"].Value.Split(new char[] { ';' });
+                // The format is "old=new;old2=new2". Each non-empty segment needs an '=' and both
+                // sides are trimmed. A repeated key keeps its last value.
+                string[] pairs = configuration.Attributes["replace"].Value.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 string[] pair;
                 foreach (string p in pairs)
                 {
@@ -146,10 +146,11 @@ namespace EPiServer.Build.Tools.Xml
         public void Apply(XmlDocument document, XmlNamespaceManager nsManager)
         {
             // Namespace prefixes used in Path must be registered in nsManager. A path that matches
-            // nothing leaves the document unchanged.
+            // nothing leaves the document unchanged. The matches are all read before any change, so
+            // removing one can't end the selection early.
             XmlNodeList matchingNodes = document.SelectNodes(Path, nsManager);
 
-            foreach (XmlNode node in matchingNodes)
+            foreach (XmlNode node in matchingNodes.Cast<XmlNode>().ToList())
             {
                 switch (ModicicationType)
                 {
@@ -195,9 +196,10 @@ namespace EPiServer.Build.Tools.Xml
                         node.Value = p;
                         break;
                     case ModificationType.ReplaceAttribute:
-                        // Replace values within specified attribute
+                        // Replace values within specified attribute; a node without it is left as it is
                         XmlAttribute a = node.Attributes[AttributeName];
-                        a.Value = ReplaceString(a.Value);
+                        if (a != null)
+                            a.Value = ReplaceString(a.Value);
                         break;
                 }
             }
