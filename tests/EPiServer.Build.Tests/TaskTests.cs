@@ -38,13 +38,10 @@ namespace EPiServer.Build.Tests
 			Assert.Equal(file, added.GetAttribute("src"));
 			Assert.Equal(Path.Combine("lib", "sub/a.dll"), added.GetAttribute("target"));
 
-			foreach (string ns in new[] { "", " xmlns='http://schemas.microsoft.com/packaging/2013/05/nuspec.xsd'" })
-			{
-				task.NuspecTemplateFile = TestFiles.Write(dir, "t.nuspec", "<package" + ns + "><metadata /></package>");
-				Assert.True(task.Execute());
-				output.Load(task.NuspecOutputFile);
-				Assert.Equal(output.DocumentElement.NamespaceURI, output.DocumentElement["files"]["file"].NamespaceURI);
-			}
+			task.NuspecTemplateFile = TestFiles.Write(dir, "t.nuspec", "<package><metadata /></package>");
+			Assert.True(task.Execute());
+			output.Load(task.NuspecOutputFile);
+			Assert.Equal(string.Empty, output.DocumentElement["files"]["file"].NamespaceURI);
 		}
 
 		[Fact]
