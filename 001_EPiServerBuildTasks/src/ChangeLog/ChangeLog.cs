@@ -119,7 +119,7 @@ namespace EPiServer.Build.Tasks.ChangeLog
 			// The original paths are kept here because the HtmlFile and DetailedHtmlFile
 			// properties are overwritten per module inside the loop.
 			string htmlFile = this.HtmlFile;
-			string детальHtmlFile = this.DetailedHtmlFile;
+			string detailedHtmlFile = this.DetailedHtmlFile;
 
 			// ensure we only get a single changelog for all modules
 			if (AllInOne)
@@ -128,8 +128,8 @@ namespace EPiServer.Build.Tasks.ChangeLog
 				// earlier run must go first.
 				if (null != htmlFile)
 					File.Delete(htmlFile);
-				if (null != детальHtmlFile)
-					File.Delete(детальHtmlFile);
+				if (null != detailedHtmlFile)
+					File.Delete(detailedHtmlFile);
 			}
 
 			foreach (ITaskItem item in this.ModuleNames)
@@ -152,10 +152,10 @@ namespace EPiServer.Build.Tasks.ChangeLog
 				}
 				if (null != DetailedHtmlFile)
 				{
-					if (-1 != детальHtmlFile.IndexOf(Path.DirectorySeparatorChar) && !AllInOne)
-						DetailedHtmlFile = ChangeLog.CreateChangeLogFileName(moduleName, детальHtmlFile);
+					if (-1 != detailedHtmlFile.IndexOf(Path.DirectorySeparatorChar) && !AllInOne)
+						DetailedHtmlFile = ChangeLog.CreateChangeLogFileName(moduleName, detailedHtmlFile);
 					else
-						DetailedHtmlFile = детальHtmlFile;
+						DetailedHtmlFile = detailedHtmlFile;
 				}
 
 				CvsDataSet log = new CvsDataSet();
@@ -255,7 +255,6 @@ namespace EPiServer.Build.Tasks.ChangeLog
 				this.Log.LogMessage(MessageImportance.Low, "Loaded logs for module");
 
 				CvsLogReader logReader = new CvsLogReader();
-				CvsChangeLog changelog = new CvsChangeLog();
 
 				// Output is read only after the wait, so a log larger than the pipe buffer can keep
 				// the process from exiting within the 5 seconds.
