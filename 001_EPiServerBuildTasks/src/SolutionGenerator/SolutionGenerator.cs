@@ -64,11 +64,10 @@ namespace EPiServer.Build.Tasks.SolutionGenerator
             writer.WriteLine("# Visual Studio 2005");
 
             // The C# project-type GUID serves every project entry.
-            Guid solutionGuid = new Guid("FAE04EC0-301F-11D3-BF4B-00C04F79EFBC");
+            Guid projectTypeGuid = new Guid("FAE04EC0-301F-11D3-BF4B-00C04F79EFBC");
             foreach (FileInfo file in dictionary.Keys)
             {
-                FileInfo csProjFile = file;
-                XmlDocument projectXml = dictionary[csProjFile];
+                XmlDocument projectXml = dictionary[file];
                 
                 XmlNode nodeGuid = FindNode("ProjectGuid", projectXml);
                 XmlNode nodeAssemblyName = FindNode("AssemblyName", projectXml);
@@ -81,7 +80,7 @@ namespace EPiServer.Build.Tasks.SolutionGenerator
 
                 // Format arguments are filled in reverse order: type GUID, then assembly name as
                 // display name, then absolute path, then project GUID.
-                writer.WriteLine("Project(\"{3}\") = \"{2}\", \"{1}\", \"{0}\"", projectGuid, csProjFile.FullName, projectAssemblyName, solutionGuid.ToString("B").ToUpper());
+                writer.WriteLine("Project(\"{3}\") = \"{2}\", \"{1}\", \"{0}\"", projectGuid, file.FullName, projectAssemblyName, projectTypeGuid.ToString("B").ToUpper());
 
                 List<XmlNode> references = new List<XmlNode>();
                 // Any element named Reference counts, at any depth, and each needs an Include
@@ -116,19 +115,18 @@ namespace EPiServer.Build.Tasks.SolutionGenerator
 
             foreach (FileInfo file in dictionary.Keys)
             {
-                FileInfo csProjFile = file;
-                XmlDocument projectXml = dictionary[csProjFile];
+                XmlDocument projectXml = dictionary[file];
 
                 XmlNode nodeGuid = FindNode("ProjectGuid", projectXml);
                 XmlNode nodeAssemblyName = FindNode("AssemblyName", projectXml);
                 if (nodeGuid == null || nodeAssemblyName == null)
                     continue;
 
-                string objectGuid = nodeGuid.InnerText;
-                writer.WriteLine("\t\t{0}.Debug|Any CPU.ActiveCfg = Debug|Any CPU", objectGuid);
-                writer.WriteLine("\t\t{0}.Debug|Any CPU.Build.0 = Debug|Any CPU", objectGuid);
-                writer.WriteLine("\t\t{0}.Release|Any CPU.ActiveCfg = Release|Any CPU", objectGuid);
-                writer.WriteLine("\t\t{0}.Release|Any CPU.Build.0 = Release|Any CPU", objectGuid);
+                string projectGuid = nodeGuid.InnerText;
+                writer.WriteLine("\t\t{0}.Debug|Any CPU.ActiveCfg = Debug|Any CPU", projectGuid);
+                writer.WriteLine("\t\t{0}.Debug|Any CPU.Build.0 = Debug|Any CPU", projectGuid);
+                writer.WriteLine("\t\t{0}.Release|Any CPU.ActiveCfg = Release|Any CPU", projectGuid);
+                writer.WriteLine("\t\t{0}.Release|Any CPU.Build.0 = Release|Any CPU", projectGuid);
             }
 
             writer.WriteLine("\tEndGlobalSection");
