@@ -65,9 +65,8 @@ namespace EPiServer.Build.TfsTasks
 		#region Protected methods
 
 		private T GetTeamFoundationServerService<T>() {
-			TfsConnection tpcp = TfsTeamProjectCollectionFactory.GetTeamProjectCollection(new Uri(TeamFoundationServer));
-			T tfsa = tpcp.GetService<T>();
-			return tfsa;
+			TfsConnection connection = TfsTeamProjectCollectionFactory.GetTeamProjectCollection(new Uri(TeamFoundationServer));
+			return connection.GetService<T>();
 		}
 
 		#endregion
