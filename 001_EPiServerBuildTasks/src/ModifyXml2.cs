@@ -103,10 +103,10 @@ namespace EPiServer.Build.Tasks
             InstallationManager manager = InstallationManager.Create();
             XmlInstallationManager xmlInstallationManager = new XmlInstallationManager(manager);
 
-            Dictionary<string, string> replaceds = null;
+            Dictionary<string, string> replacements = null;
             if (!string.IsNullOrEmpty(Replaces))
             {
-                replaceds = new Dictionary<string, string>();
+                replacements = new Dictionary<string, string>();
                 // The format is "key=value;key2=value2"; an entry without "=" throws
                 // IndexOutOfRange, and a repeated key throws in Add.
                 string[] repls = Replaces.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
@@ -114,7 +114,7 @@ namespace EPiServer.Build.Tasks
                 {
                     string[] entry = repl.Split(new char[] { '=' }, 2);
                     // Only the first "=" separates key and value, e.g. "a=b=c" gives value "b=c".
-                    replaceds.Add(entry[0].Trim(), entry[1].Trim());
+                    replacements.Add(entry[0].Trim(), entry[1].Trim());
                 }
             }
 
@@ -131,7 +131,7 @@ namespace EPiServer.Build.Tasks
                 }
             }
 
-            xmlInstallationManager.UpdateXml(targetFile, modificationFile, nameSpaces, replaceds);
+            xmlInstallationManager.UpdateXml(targetFile, modificationFile, nameSpaces, replacements);
 
             return 0;
         }
