@@ -15,7 +15,7 @@ namespace EPiServer.Build.Tools.Xml
         /// <summary>
         /// The modification type
         /// </summary>
-        public ModificationType ModicicationType
+        public ModificationType ModificationType
         {
             get { return _modificationType; }
             set { _modificationType = value; }
@@ -96,10 +96,10 @@ namespace EPiServer.Build.Tools.Xml
             Path = configuration.Attributes["path"].Value;
 
             // Determine modification type
-            ModicicationType = ModificationTypeFromElementName(configuration.LocalName);
+            ModificationType = ModificationTypeFromElementName(configuration.LocalName);
 
             // Set nodes
-            if (ModicicationType == ModificationType.Add)
+            if (ModificationType == ModificationType.Add)
             {
                 // This is the instruction element's full child list, so whitespace and comment
                 // children are copied along with elements.
@@ -107,22 +107,22 @@ namespace EPiServer.Build.Tools.Xml
             }
 
             //Set attributes
-            if (ModicicationType == ModificationType.ClearAttribute
-                || ModicicationType == ModificationType.SetAttribute
-                || ModicicationType == ModificationType.ReplaceAttribute)
+            if (ModificationType == ModificationType.ClearAttribute
+                || ModificationType == ModificationType.SetAttribute
+                || ModificationType == ModificationType.ReplaceAttribute)
             {
                 // The "name" attribute is required for these types, and "value" is also required
                 // for set.
                 AttributeName = configuration.Attributes["name"].Value;
             }
 
-            if (ModicicationType == ModificationType.SetAttribute)
+            if (ModificationType == ModificationType.SetAttribute)
             {
                 AttributeValue = configuration.Attributes["value"].Value;
             }
 
-            if (ModicicationType == ModificationType.ReplaceValue ||
-                ModicicationType == ModificationType.ReplaceAttribute)
+            if (ModificationType == ModificationType.ReplaceValue ||
+                ModificationType == ModificationType.ReplaceAttribute)
             {
                 // The format is "old=new;old2=new2". Each non-empty segment needs an '=' and both
                 // sides are trimmed. A repeated key keeps its last value.
@@ -152,7 +152,7 @@ namespace EPiServer.Build.Tools.Xml
 
             foreach (XmlNode node in matchingNodes.Cast<XmlNode>().ToList())
             {
-                switch (ModicicationType)
+                switch (ModificationType)
                 {
                     case ModificationType.Add:
                         // Add child nodes 	
@@ -161,8 +161,7 @@ namespace EPiServer.Build.Tools.Xml
                             // The instruction nodes belong to the configuration document, so each
                             // one is deep-imported before appending. Every matching target gets
                             // its own copy, and the configuration nodes stay where they are.
-                            XmlNode n1 = node.OwnerDocument.ImportNode(n, true);
-                            node.AppendChild(n1);
+                            node.AppendChild(node.OwnerDocument.ImportNode(n, true));
                         }
                         break;
                     case ModificationType.Remove:
@@ -192,8 +191,7 @@ namespace EPiServer.Build.Tools.Xml
                         break;
                     case ModificationType.ReplaceValue:
                         // Replace text within node
-                        string p = ReplaceString(node.Value);
-                        node.Value = p;
+                        node.Value = ReplaceString(node.Value);
                         break;
                     case ModificationType.ReplaceAttribute:
                         // Replace values within specified attribute; a node without it is left as it is
@@ -208,30 +206,30 @@ namespace EPiServer.Build.Tools.Xml
         /// <summary>
         /// Replaces the string.
         /// </summary>
-        /// <param name="p">The p.</param>
+        /// <param name="value">The text to replace within.</param>
         /// <returns></returns>
-        private string ReplaceString(string p)
+        private string ReplaceString(string value)
         {
             // Replacements are chained in the dictionary's enumeration order, each working on the
             // previous result. With {a=b; b=c} and that order, "a" becomes "c".
             foreach (string key in ReplacementDictionary.Keys)
             {
-                p = p.Replace(key, ReplacementDictionary[key]);
+                value = value.Replace(key, ReplacementDictionary[key]);
             }
 
-            return p;
+            return value;
         }
 
         /// <summary>
         /// Gets the type of the modification element name.
         /// </summary>
-        /// <param name="p">The p.</param>
+        /// <param name="elementName">The local name of the modification element.</param>
         /// <returns></returns>
-        private ModificationType ModificationTypeFromElementName(string p)
+        private ModificationType ModificationTypeFromElementName(string elementName)
         {
             // Matching uses the local name and is case-sensitive, so "Add" or "replacevalue" are
             // rejected.
-            switch (p)
+            switch (elementName)
             {
                 case "add":
                     return ModificationType.Add;
@@ -248,7 +246,7 @@ namespace EPiServer.Build.Tools.Xml
                 case "replaceValue":
                     return ModificationType.ReplaceValue;
                 default:
-                    throw new ArgumentException(string.Format("'{0}' is not a valid modification element", p));
+                    throw new ArgumentException(string.Format("'{0}' is not a valid modification element", elementName));
             }
         }
 
