@@ -12,10 +12,10 @@ namespace EPiServer.Build.Tools.InstallerXml
         private XmlNamespaceManager _nsManager = null;
         private XmlDocument _targetDocument = null;
 
-		public XmlUpdate(XmlDocument source, XmlNamespaceManager nsManager)
+		public XmlUpdate(XmlDocument targetDocument, XmlNamespaceManager nsManager)
         {
             _nsManager = nsManager;
-            _targetDocument = source; 
+            _targetDocument = targetDocument; 
         }
 
         /// <summary>
@@ -25,11 +25,11 @@ namespace EPiServer.Build.Tools.InstallerXml
         /// <returns></returns>
         public bool ApplyModification(XmlDocument modificationDocument)
         {
-            XmlNode moderationRoot = modificationDocument.DocumentElement;
+            XmlNode modificationRoot = modificationDocument.DocumentElement;
     
             // Operations run in document order and stop at the first one that fails, so earlier
             // changes remain in memory but are not saved.
-            foreach (XmlNode childNode in moderationRoot.ChildNodes)
+            foreach (XmlNode childNode in modificationRoot.ChildNodes)
             {
                 if (childNode.NodeType != XmlNodeType.Element)
                     continue;

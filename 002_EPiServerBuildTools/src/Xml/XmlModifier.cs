@@ -134,18 +134,18 @@ namespace EPiServer.Build.Tools.Xml
 		/// <param name="modificationDocument">The modification xml document</param>
 		private static void ApplyModification(XmlDocument templateDocument, XmlDocument modificationDocument)
 		{
-			XmlNode moderationRoot = modificationDocument.DocumentElement;
+			XmlNode modificationRoot = modificationDocument.DocumentElement;
 			XmlNamespaceManager nsmanager = new XmlNamespaceManager(templateDocument.NameTable);
 
 			// XPath has no default namespace, so template elements in one are reached through the
 			// "d" prefix.
-			XmlAttribute defaultNamespaceAttribute = moderationRoot.Attributes["defaultNamespace"];
+			XmlAttribute defaultNamespaceAttribute = modificationRoot.Attributes["defaultNamespace"];
 			if (defaultNamespaceAttribute != null)
 			{
 				nsmanager.AddNamespace("d", defaultNamespaceAttribute.Value);
 			}
 
-			foreach (XmlNode childNode in moderationRoot.ChildNodes)
+			foreach (XmlNode childNode in modificationRoot.ChildNodes)
 			{
 				// Ignore comments
 				if (childNode.NodeType == XmlNodeType.Comment)
